@@ -104,7 +104,7 @@ namespace libPAKfile
             }
             files.TrimExcess();
             //Update last node with the filesize.
-            files[index-1].Size = (int)br.BaseStream.Length - files[index-1].StartPos+1;
+            files[index-1].Size = (int)br.BaseStream.Length - files[index-1].StartPos;
             br.Close();
             //Set return list to built list
             this.files = files;
