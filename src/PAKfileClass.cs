@@ -41,7 +41,6 @@ namespace libPAKfile
 
         void Load(string filename)
         {
-            BinaryReader br;
             if (!File.Exists(filename))
             {
                 throw new FileNotFoundException("PAK file not found.", filename);
@@ -61,7 +60,8 @@ namespace libPAKfile
 
             #region Read Header
             Console.WriteLine("Loading PAK file '" + filename + "'...");
-            br = new BinaryReader(new FileStream(filename, FileMode.Open));
+            // The using declaration closes the reader even when a truncated header throws.
+            using BinaryReader br = new BinaryReader(new FileStream(filename, FileMode.Open, FileAccess.Read));
             while (ReadIsOn)
             {
                 // Each header record starts with a 4-byte little-endian offset, followed by a
@@ -103,8 +103,9 @@ namespace libPAKfile
                 Console.WriteLine(NameBuffer + " @ " + files[index-1].StartPos);
             }
             files.TrimExcess();
-            //Update last node with the filesize.
-            files[index-1].Size = (int)br.BaseStream.Length - files[index-1].StartPos;
+            //Update last node with the filesize; an archive with no entries has none.
+            if (index > 0)
+                files[index-1].Size = (int)br.BaseStream.Length - files[index-1].StartPos;
             br.Close();
             //Set return list to built list
             this.files = files;
@@ -149,7 +150,7 @@ namespace libPAKfile
             {
                 if (node.ID == filename)
                 {
-                    BinaryReader br = new BinaryReader(new FileStream(PAKfileName, FileMode.Open));
+                    BinaryReader br = new BinaryReader(new FileStream(PAKfileName, FileMode.Open, FileAccess.Read));
                     long length = br.BaseStream.Length;
                     // The offset must be checked before seeking, since Seek accepts positions past
                     // the end of the stream.

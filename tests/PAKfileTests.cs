@@ -60,6 +60,7 @@ namespace libPAKfile.Tests
         public void ListsEntriesInHeaderOrder()
         {
             Assert.Equal(new[] { "A.TXT", "B.BIN", "C.DAT" }, ThreeEntries().GetFileList());
+            Assert.Empty(new PAKfile(WritePak(new string[0], new int[0], "")).GetFileList());
         }
 
         [Fact]
@@ -86,6 +87,9 @@ namespace libPAKfile.Tests
         public void ExtractsEveryEntryToMemory()
         {
             PAKfile pak = ThreeEntries();
+            // A read-only archive loads and extracts all the same (for a user who is not root).
+            File.SetAttributes(pak.ArchiveFilename, FileAttributes.ReadOnly);
+            pak = new PAKfile(pak.ArchiveFilename);
             Assert.Equal("hello", Encoding.ASCII.GetString(pak.ExtractFile("A.TXT")));
             Assert.Equal("worlds!", Encoding.ASCII.GetString(pak.ExtractFile("B.BIN")));
             Assert.Equal("xyz", Encoding.ASCII.GetString(pak.ExtractFile("C.DAT")));
