@@ -35,7 +35,7 @@ namespace libPAKfile
             {
                 // With no separator present, LastIndexOf returns -1, so the whole name is
                 // returned.
-                return PAKfileName.Substring(PAKfileName.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1);
+                return PAKfileName.Substring(PAKfileName.LastIndexOf(Path.DirectorySeparatorChar) + 1);
             }
         }
 
@@ -163,7 +163,7 @@ namespace libPAKfile
                     // The read is clamped to the bytes left in the file, so an entry whose size
                     // runs past the end returns a short array. For example, StartPos 100, Size 50
                     // and length 120 read 20 bytes.
-                    ret = br.ReadBytes((int)Math.Min((long)node.Size, length - node.StartPos));
+                    ret = br.ReadBytes((int)Math.Min(node.Size, length - node.StartPos));
                     br.Close(); found = true; break;
                 }
             }
